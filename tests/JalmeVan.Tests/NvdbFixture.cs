@@ -1,0 +1,45 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using JalmeVan;
+using NvdbStub;
+using Xunit;
+
+namespace JalmeVan.Tests
+{
+    /// <summary>
+    /// Starts the NVDB stand-in on a free loopback port and points RenviNixSettings at it before
+    /// NVDB_Integration is first touched, then signs in and hands the token to the facade.
+    /// </summary>
+    public class NvdbFixture : IDisposable
+    {
+        public string BaseUrl { get; }
+        public string Token { get; }
+        private readonly NvdbServer server;
+
+        public NvdbFixture()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            BaseUrl = "http://127.0.0.1:" + port;
+            server = new NvdbServer(BaseUrl + "/");
+            server.Start();
+            RenviNixSettings.ReadUrl = BaseUrl;
+            RenviNixSettings.WriteUrl = BaseUrl;
+            Token = new NVDBApi(BaseUrl, false).GetToken("tester", "hemmelig").data.tokenId;
+            NVDB_Integration.SetUsrToken(Token);
+        }
+
+        public void Dispose()
+        {
+            server.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Nvdb")]
+    public class NvdbCollection : ICollectionFixture<NvdbFixture>
+    {
+    }
+}
