@@ -119,6 +119,7 @@ namespace JalmeVan
     /// </summary>
     public class GeoJsonGeometry
     {
+        [Newtonsoft.Json.JsonProperty]
         private string type { get; set; }
 
         public string SetGeometryType(string type)
@@ -198,13 +199,14 @@ namespace JalmeVan
                 } else if (type == "Polygon")
                 {
                     if (_3d)
-                        strwkt = "POLYGON Z ((";
+                        strwkt = "POLYGON Z (";
                     else
-                        strwkt = "POLYGON ((";
+                        strwkt = "POLYGON (";
 
                     object[] koordinat = (object[])coordinates;
                     foreach (object[] koordinat_sett in koordinat)
                     {
+                        strwkt += "(";
                         for (int i = 0; i < koordinat_sett.Length; i++)
                         {
                             if (_3d)

@@ -1,6 +1,8 @@
 using System;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using JalmeVan;
 using NvdbStub;
 using Xunit;
@@ -30,6 +32,19 @@ namespace JalmeVan.Tests
             RenviNixSettings.WriteUrl = BaseUrl;
             Token = new NVDBApi(BaseUrl, false).GetToken("tester", "hemmelig").data.tokenId;
             NVDB_Integration.SetUsrToken(Token);
+        }
+
+        /// <summary>
+        /// The features the stand-in keeps for a contract, as it holds them (what was sent).
+        /// </summary>
+        public JsonArray Kept(string contractId)
+        {
+            using (HttpClient client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Add("Authorization", "Bearer " + Token);
+                string json = client.GetStringAsync(BaseUrl + "/api/v2/kontrakter/" + contractId + "/vegobjekter").Result;
+                return JsonNode.Parse(json)["vegobjekter"].AsArray();
+            }
         }
 
         public void Dispose()
