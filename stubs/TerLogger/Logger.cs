@@ -13,7 +13,7 @@ namespace TerLogger
 
         public static void Error(string message, Exception exception)
         {
-            Console.Error.WriteLine("ERROR " + message + " " + exception);
+            Console.Error.WriteLine("ERROR " + message + " " + exception.GetType().FullName + ": " + exception.Message);
         }
     }
 }
