@@ -138,12 +138,13 @@ namespace JalmeVan
             if (response.StatusCode == HttpStatusCode.BadRequest)
             {
                 // 400 and 404 bodies are read as problem details and their detail text becomes the
-                // exception message. A body that is not JSON makes JsonConvert throw instead.
-                throw new NvdbException(JsonConvert.DeserializeObject<BadRequestResponse>(response.Content).detail);
+                // exception message. An empty body gives no detail; a body that is not JSON makes
+                // JsonConvert throw instead.
+                throw new NvdbException(JsonConvert.DeserializeObject<BadRequestResponse>(response.Content)?.detail);
             }
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
-                throw new NvdbNotFoundException(JsonConvert.DeserializeObject<BadRequestResponse>(response.Content).detail);
+                throw new NvdbNotFoundException(JsonConvert.DeserializeObject<BadRequestResponse>(response.Content)?.detail);
             }
             if (response.ErrorException != null)
             {

@@ -697,7 +697,7 @@ namespace JalmeVan
 
         /// <summary>
         /// Only the geometry type is filled in for each feature. FeatureCollectionId is not read.
-        /// Types other than these three strings are left at the GeoType default.
+        /// Types other than these strings are left at the GeoType default.
         /// </summary>
         public List<RenviNixFeature> GetFeatures(string ContractId, string FeatureCollectionId)
         {
@@ -709,11 +709,11 @@ namespace JalmeVan
                 foreach (GeoJsonFeature feature in featureCollection.vegobjekter)
                 {
                     RenviNixFeature terfeature = new RenviNixFeature();
-                    if (feature.geometri.GetGeometryType() == "PUNKT")
+                    if ((feature.geometri.GetGeometryType() == "PUNKT") || (feature.geometri.GetGeometryType() == "Point"))
                     {
                         terfeature.GeometryType = GeoType.geoPOINT;
                     }
-                    else if (feature.geometri.GetGeometryType() == "LINJE")
+                    else if ((feature.geometri.GetGeometryType() == "LINJE") || (feature.geometri.GetGeometryType() == "LineString"))
                     {
                         terfeature.GeometryType = GeoType.geoLINE;
                     }
@@ -806,11 +806,14 @@ namespace JalmeVan
             {
                 vegnett.Add(respons_vegnett);
                 // Paging stops on a null page, an empty page, or a missing next cursor. A null
-                // page is still added to the list, so the Count sum below would throw on it.
+                // page is not added to the list.
                 while ((respons_vegnett != null) && (respons_vegnett.Objekter.Count > 0) && (respons_vegnett.metadata.neste != null) && (!string.IsNullOrEmpty(respons_vegnett.metadata.neste.start)))
                 {
                     respons_vegnett = lesapi.GetRoadNetwork(lat_min, lat_maks, lon_min, lon_maks, respons_vegnett.metadata.neste.start).data;
-                    vegnett.Add(respons_vegnett);
+                    if (respons_vegnett != null)
+                    {
+                        vegnett.Add(respons_vegnett);
+                    }
                 }
                 foreach (Vegnett vlist in vegnett)
                 {
@@ -903,7 +906,10 @@ namespace JalmeVan
                 while ((respons_vegnett != null) && (respons_vegnett.Objekter.Count > 0) && (respons_vegnett.metadata.neste != null) && (!string.IsNullOrEmpty(respons_vegnett.metadata.neste.start)))
                 {
                     respons_vegnett = lesapi.GetRoadNetwork(ContractArea, respons_vegnett.metadata.neste.start).data;
-                    vegnett.Add(respons_vegnett);
+                    if (respons_vegnett != null)
+                    {
+                        vegnett.Add(respons_vegnett);
+                    }
                 }
                 foreach (Vegnett vlist in vegnett)
                 {
@@ -982,7 +988,10 @@ namespace JalmeVan
                 while ((respons_vegobjekter != null) && (respons_vegobjekter.objekter.Count > 0) && (respons_vegobjekter.metadata.neste != null) && (!string.IsNullOrEmpty(respons_vegobjekter.metadata.neste.start)))
                 {
                     respons_vegobjekter = lesapi.GetRoadObjects(type, lat_min, lat_maks, lon_min, lon_maks, respons_vegobjekter.metadata.neste.start).data;
-                    vegobjekter.Add(respons_vegobjekter);
+                    if (respons_vegobjekter != null)
+                    {
+                        vegobjekter.Add(respons_vegobjekter);
+                    }
                 }
                 foreach (VegObjekter vlist in vegobjekter)
                 {
@@ -1029,7 +1038,10 @@ namespace JalmeVan
                 while ((respons_vegobjekter != null) && (respons_vegobjekter.objekter.Count > 0) && (respons_vegobjekter.metadata.neste != null) && (!string.IsNullOrEmpty(respons_vegobjekter.metadata.neste.start)))
                 {
                     respons_vegobjekter = lesapi.GetRoadObjects(type, ContractArea, respons_vegobjekter.metadata.neste.start).data;
-                    vegobjekter.Add(respons_vegobjekter);
+                    if (respons_vegobjekter != null)
+                    {
+                        vegobjekter.Add(respons_vegobjekter);
+                    }
                 }
                 foreach (VegObjekter vlist in vegobjekter)
                 {
