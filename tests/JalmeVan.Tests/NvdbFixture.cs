@@ -21,17 +21,25 @@ namespace JalmeVan.Tests
 
         public NvdbFixture()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            BaseUrl = "http://127.0.0.1:" + port;
+            BaseUrl = FreeLoopbackUrl();
             server = new NvdbServer(BaseUrl + "/");
             server.Start();
             RenviNixSettings.ReadUrl = BaseUrl;
             RenviNixSettings.WriteUrl = BaseUrl;
             Token = new NVDBApi(BaseUrl, false).GetToken("tester", "hemmelig").data.tokenId;
             NVDB_Integration.SetUsrToken(Token);
+        }
+
+        /// <summary>
+        /// A loopback base URL on a port that is free now, with no trailing slash.
+        /// </summary>
+        public static string FreeLoopbackUrl()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return "http://127.0.0.1:" + port;
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Xunit;
@@ -20,10 +19,7 @@ namespace JalmeVan.Tests
 
         public ServiceAnswerTests()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            string baseUrl = NvdbFixture.FreeLoopbackUrl();
             listener.Prefixes.Add(baseUrl + "/");
             listener.Start();
             Task.Run(() =>
