@@ -83,9 +83,9 @@ namespace JalmeVan
             m_usertoken = token;
         }
         /// <summary>
-        /// Despite the name, this returns a Bearer header. An unset token gives just "Bearer ".
+        /// An unset token gives just "Bearer ".
         /// </summary>
-        private string GetBasicAuth()
+        private string GetBearerAuth()
         {
             return "Bearer " + m_usertoken;
         }
@@ -125,7 +125,7 @@ namespace JalmeVan
             request.AddHeader("X-Client",VersionInfoHeader);
 
             if (m_authenticated)
-                request.AddHeader("Authorization", GetBasicAuth());
+                request.AddHeader("Authorization", GetBearerAuth());
 
 
             // make the Http request ----------------------------------------
@@ -148,8 +148,7 @@ namespace JalmeVan
             }
             if (response.ErrorException != null)
             {
-                var nvdbException = new ApplicationException(response.ErrorMessage, response.ErrorException);
-                throw nvdbException;
+                throw new ApplicationException(response.ErrorMessage, response.ErrorException);
             }
 
             responsedata.code = (int)response.StatusCode;
